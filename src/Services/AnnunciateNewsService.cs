@@ -28,7 +28,7 @@ public sealed class AnnunciateNewsService
             _log?.Info($"FetchAnnunciate FID={LauncherFid}");
             // The request carries only field 1, set to LauncherFid, encoded as a varint.
             var req = Merge(FieldVarint(1, LauncherFid));
-            var (status, body, err) = await _cgi.PostAsync(1527, req, needAuth: true, ct)
+            var (status, body, err) = await _cgi.PostAsync(1527, req, allowAuthRetry: true, ct)
                 .ConfigureAwait(false);
             // Any non-200 status gives null, not an empty list. Callers can then tell a failed
             // fetch from a server that has no announcements.

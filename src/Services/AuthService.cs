@@ -196,7 +196,7 @@ public sealed class AuthService
             Proto.FieldString(1, realIdCard),
             Proto.FieldString(2, realName));
 
-        var (status, resp, err) = await _cgi.PostAsync(1414, body, isPatched: true, ct: ct);
+        var (status, resp, err) = await _cgi.PostAsync(1414, body, allowAuthRetry: true, ct: ct);
         var fields = Proto.Parse(resp);
         var code = GetVarint(fields, 1);
         // Result 30 means real-name verification was already done, so it counts as success as well
@@ -231,7 +231,7 @@ public sealed class AuthService
             Proto.FieldVarint(1, 3),               // RESET_PASSWORD_DATATYPE_PHONE = 3
             Proto.FieldString(2, phone),
             Proto.FieldVarint(3, 0));              // IsBing=0（绑定时发 1）
-        var (status, resp, err) = await _cgi.PostAsync(1397, body, isPatched: true, ct: ct);
+        var (status, resp, err) = await _cgi.PostAsync(1397, body, allowAuthRetry: true, ct: ct);
         var fields = Proto.Parse(resp);
         var code = GetVarint(fields, 1);
         var ok = status == 200 && code == 0;
@@ -247,7 +247,7 @@ public sealed class AuthService
     public async Task<AuthResult> SubmitPhoneVerifyAsync(string verifyCode, CancellationToken ct = default)
     {
         var body = Proto.FieldString(1, verifyCode);
-        var (status, resp, err) = await _cgi.PostAsync(1416, body, isPatched: true, ct: ct);
+        var (status, resp, err) = await _cgi.PostAsync(1416, body, allowAuthRetry: true, ct: ct);
         var fields = Proto.Parse(resp);
         var code = GetVarint(fields, 1);
         var ok = status == 200 && code == 0;
@@ -306,7 +306,7 @@ public sealed class AuthService
         // WeChat login sends an empty account and an empty password. The trimmed wxToken in field
         // 20 identifies the user.
         var body = BuildLoginBody(string.Empty, null, null, m => m.WxToken = wxToken.Trim());
-        var (status, resp, err) = await _cgi.PostAsync(1396, body, isPatched: true, ct: ct);
+        var (status, resp, err) = await _cgi.PostAsync(1396, body, allowAuthRetry: true, ct: ct);
         var result = MapLoginResponse(resp, status, err);
         if (result.Success && result.Session is not null)
         {

@@ -107,7 +107,7 @@ public sealed class UpdateOrchestrator
     public async Task<UpdateCheckResult> CheckAsync(
         RemoteLauncherConfig remote,
         IProgress<UpdateProgress>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         var gameVersion = remote.ResolveGameVersion();
         var localGame = LocalGameVersion;
@@ -135,7 +135,7 @@ public sealed class UpdateOrchestrator
                 {
                     var gameBase = BuildGameBaseUrl(remote, gameVersion);
                     var manifest = await _config.FetchManifestAsync(gameBase + "/Manifest.json", ct, "游戏清单");
-                    if (_sync.CountOutdatedFiles(_paths.GameDir, manifest, isXAssetManifestDb: false) > 0)
+                    if (_sync.CountOutdatedFiles(_paths.GameDir, manifest, isPatch: false) > 0)
                         needsGame = true;
                 }
                 catch (Exception)
@@ -152,7 +152,7 @@ public sealed class UpdateOrchestrator
                     // check 阶段必须用 marker="0"：与 UpdateAsync 使用的 PatchVersion 一致
                     var manifest = await _config.FetchXAssetManifestDbAsync(
                         patchBase + "/Manifest.db", "0", ct);
-                    if (_sync.CountOutdatedFiles(_paths.GameAssetsDir, manifest, isXAssetManifestDb: true) > 0)
+                    if (_sync.CountOutdatedFiles(_paths.GameAssetsDir, manifest, isPatch: true) > 0)
                         needsPatch = true;
                 }
                 catch (Exception)
@@ -184,7 +184,7 @@ public sealed class UpdateOrchestrator
     public async Task UpdateAsync(
         UpdateCheckResult check,
         IProgress<UpdateProgress>? progress,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         if (check.NeedsLauncherUpdate)
             return;
@@ -204,9 +204,9 @@ public sealed class UpdateOrchestrator
                 _paths.GameDir,
                 gameManifest,
                 progress,
-                isXAssetManifestDb: false,
+                isPatch: false,
                 ct,
-                relativePathPrefixesToSkip: new[]
+                preserveRelativePrefixes: new[]
                 {
                     _settings.AppName + "_Data/Local/",
                     "Local/"
@@ -225,7 +225,7 @@ public sealed class UpdateOrchestrator
                 _paths.GameAssetsDir,
                 patchManifest,
                 progress,
-                isXAssetManifestDb: true,
+                isPatch: true,
                 ct);
             ConfigService.WriteTextFile(_paths.PatchVersionFile(gameVersion), patchMarker);
         }
