@@ -33,14 +33,15 @@ public sealed class AppHost : IDisposable
 
     /// <summary>
     /// The app name comes from RAPTOR_APP_NAME when set, and it decides both the data root and the
-    /// game executable name.
+    /// game executable name. RAPTOR_CGI_URL and RAPTOR_STORAGE_PUBLIC replace the production gateway
+    /// and storage in the same way.
     /// </summary>
     public AppHost()
     {
         var appName = Environment.GetEnvironmentVariable("RAPTOR_APP_NAME") ?? "Raptor-Default-Prod";
         Paths = new PathLayout(appName);
 
-        // 生产版固定网关与公共存储地址
+        // 生产版网关与公共存储地址（可由环境变量覆盖）
         const string ProdCgiGateway = "https://cgi.launcher.example";
         const string ProdStoragePublic = "http://storage.launcher.example";
         Settings = new LocalSettings
@@ -50,7 +51,7 @@ public sealed class AppHost : IDisposable
             Channel = "Default",
             AppMode = "Prod",
             LauncherVersion = "1.0",
-            StoragePublic = ProdStoragePublic
+            StoragePublic = Environment.GetEnvironmentVariable("RAPTOR_STORAGE_PUBLIC") ?? ProdStoragePublic
         };
 
         Logger = new FileLogger(Paths.Root);
@@ -66,7 +67,7 @@ public sealed class AppHost : IDisposable
         Store = new AuthSessionStore(Paths);
         // The token is read through a delegate on each call, so requests always use the current
         // session rather than the one present at startup.
-        Cgi = new CgiClient(Http, new[] { ProdCgiGateway }, () => Store.Current?.Token, () => Logger.Warn("CGI 上报会话失效"));
+        Cgi = new CgiClient(Http, new[] { Environment.GetEnvironmentVariable("RAPTOR_CGI_URL") ?? ProdCgiGateway }, () => Store.Current?.Token, () => Logger.Warn("CGI 上报会话失效"));
         Config = new ConfigService(Http, Paths, Settings, Logger);
         // The sync service takes fixed numeric settings here: 8, 3 and 1000.
         Sync = new ManifestSyncService(Http, 8, 3, 1000, Logger);

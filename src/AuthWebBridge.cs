@@ -14,6 +14,7 @@ public sealed class AuthWebBridge
     private readonly Action<IDictionary<string, object?>> _emit;
     private CancellationTokenSource? _wxPollCts;
     private const string HomeApiBase = "https://api.launcher.example";
+    private readonly string _homeApiBase = Environment.GetEnvironmentVariable("RAPTOR_HOME_API") ?? HomeApiBase;
     private string _wxToken = "";
     private readonly SemaphoreSlim _startGameGate = new(1, 1);
 
@@ -131,7 +132,7 @@ public sealed class AuthWebBridge
     {
         try
         {
-            var json = await _host.Http.GetStringAsync(HomeApiBase + "/api/dinosaur/news");
+            var json = await _host.Http.GetStringAsync(_homeApiBase + "/api/dinosaur/news");
             using var doc = JsonDocument.Parse(json);
             Emit("newsData", ("list", doc.RootElement.Clone()));
         }
@@ -146,7 +147,7 @@ public sealed class AuthWebBridge
     {
         try
         {
-            var json = await _host.Http.GetStringAsync(HomeApiBase + "/api/dinosaur/links");
+            var json = await _host.Http.GetStringAsync(_homeApiBase + "/api/dinosaur/links");
             using var doc = JsonDocument.Parse(json);
             Emit("linksData", ("list", doc.RootElement.Clone()));
         }
@@ -161,7 +162,7 @@ public sealed class AuthWebBridge
     {
         try
         {
-            var json = await _host.Http.GetStringAsync(HomeApiBase + "/api/dinosaur/servers");
+            var json = await _host.Http.GetStringAsync(_homeApiBase + "/api/dinosaur/servers");
             using var doc = JsonDocument.Parse(json);
             Emit("serverList", ("list", doc.RootElement.Clone()));
         }
@@ -176,7 +177,7 @@ public sealed class AuthWebBridge
     {
         try
         {
-            var json = await _host.Http.GetStringAsync(HomeApiBase + "/api/dinosaur/banners");
+            var json = await _host.Http.GetStringAsync(_homeApiBase + "/api/dinosaur/banners");
             using var doc = JsonDocument.Parse(json);
             Emit("bannerData", ("list", doc.RootElement.Clone()));
         }
