@@ -350,7 +350,7 @@ public sealed class UpdateOrchestrator
     }
 
     /// <summary>
-    /// 下载并直接启动启动器安装包。
+    /// 只下载启动器安装包，由调用方启动安装程序。
     /// </summary>
     public async Task<string> DownloadLauncherSetupAsync(
         UpdateCheckResult check,
@@ -367,12 +367,6 @@ public sealed class UpdateOrchestrator
             progress,
             check.LauncherLatestVersion,
             ct);
-
-        Process.Start(new ProcessStartInfo
-        {
-            FileName = dest,
-            UseShellExecute = true
-        });
 
         return dest;
     }
@@ -528,7 +522,7 @@ public sealed class UpdateOrchestrator
     {
         try
         {
-            var path = Path.Combine(_paths.LauncherLocalDir, fileName);
+            var path = Path.Combine(_paths.GameLocalDir, fileName);
             if (!File.Exists(path))
                 return null;
             var text = File.ReadAllText(path, System.Text.Encoding.UTF8).Trim().Trim('\uFEFF');
