@@ -251,6 +251,8 @@ public sealed class AuthService
         var fields = Proto.Parse(resp);
         var code = GetVarint(fields, 1);
         var ok = status == 200 && code == 0;
+        if (ok && _store.Current != null)
+            _store.Current.ISVerify = 1;
         return new AuthResult
         {
             Success = ok,
