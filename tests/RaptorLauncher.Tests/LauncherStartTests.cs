@@ -8,9 +8,9 @@ public sealed class LauncherStartTests
     public async Task Migration_moves_an_old_install_into_Game_and_runs_once()
     {
         using var home = new TestHome();
-        var oldData = Path.Combine(home.Root, home.AppName + "_Data");
+        var oldData = Path.Combine(home.Root, TestHome.AppName + "_Data");
         Directory.CreateDirectory(Path.Combine(oldData, "Local", "Assets"));
-        File.WriteAllText(Path.Combine(home.Root, home.AppName + ".exe"), "exe");
+        File.WriteAllText(Path.Combine(home.Root, TestHome.AppName + ".exe"), "exe");
         File.WriteAllText(Path.Combine(oldData, "Local", "Assets", "a.bin"), "asset");
         File.WriteAllText(Path.Combine(oldData, "globalgamemanagers"), "data");
 
@@ -19,7 +19,7 @@ public sealed class LauncherStartTests
         var first = await host.Migrator.MigrateAsync();
 
         Assert.True(first.Migrated, first.Message);
-        Assert.Equal("exe", File.ReadAllText(Path.Combine(host.Paths.GameDir, home.AppName + ".exe")));
+        Assert.Equal("exe", File.ReadAllText(Path.Combine(host.Paths.GameDir, TestHome.AppName + ".exe")));
         Assert.Equal("asset", File.ReadAllText(Path.Combine(host.Paths.GameAssetsDir, "a.bin")));
         Assert.True(File.Exists(Path.Combine(host.Paths.GameDataDir, "globalgamemanagers")));
         Assert.False(Directory.Exists(oldData));

@@ -1,22 +1,22 @@
 namespace RaptorLauncher.Tests;
 
 /// <summary>
-/// 每个测试一个独立的本地数据目录：XDG_DATA_HOME（Linux 上的 LocalApplicationData）指向临时目录，
-/// RAPTOR_APP_NAME 取唯一名字。环境变量是进程级的，所以整个程序集串行执行。
+/// 每个测试一个独立的本地数据目录：XDG_DATA_HOME（Linux 上的 LocalApplicationData）指向临时目录。
+/// 环境变量是进程级的，所以整个程序集串行执行。
 /// </summary>
 public sealed class TestHome : IDisposable
 {
+    public const string AppName = "Raptor-Default-Prod";
+
     public TestHome()
     {
         Dir = Path.Combine(Path.GetTempPath(), "raptor-tests", Guid.NewGuid().ToString("N"));
-        AppName = "Raptor-Test-" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(Dir);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Dir);
         Environment.SetEnvironmentVariable("RAPTOR_APP_NAME", AppName);
     }
 
     public string Dir { get; }
-    public string AppName { get; }
     public string Root => Path.Combine(Dir, AppName);
 
     public void Dispose()
