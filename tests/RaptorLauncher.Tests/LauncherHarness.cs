@@ -1,5 +1,7 @@
+extern alias StandIn;
+
 using System.Text.Json;
-using LauncherServer;
+using StandIn::LauncherServer;
 
 namespace RaptorLauncher.Tests;
 
