@@ -482,6 +482,7 @@ public sealed class AuthWebBridge
         try
         {
             var poll = await _host.Auth.WxPollAsync(token);
+            if (poll.IsSuccess || poll.IsNotRegistered || poll.IsAlreadyRegistered) StopWxPoll();
             if (poll.IsSuccess)
             {
                 var result = await _host.Auth.LoginWithWeChatAsync(token);

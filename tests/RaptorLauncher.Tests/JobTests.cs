@@ -118,6 +118,8 @@ public sealed class JobTests
         var secondUrl = second.GetProperty("authUrl").GetString()!;
         await browser.GetStringAsync(secondUrl[..(secondUrl.IndexOf("&user=") + 6)] + user);
         await h.Send("wxConfirmLogin", new { token = second.GetProperty("token").GetString() });
+        // The background poll ticks every 5 s; a confirmed sign-in must not be made a second time by it.
+        await Task.Delay(TimeSpan.FromSeconds(6));
 
         Assert.Single(h.Messages("authSuccess"));
         Assert.Equal(Phone, h.Last("authState").GetProperty("account").GetString());
