@@ -34,6 +34,7 @@ public partial class MainWindow : Window
             WebView.CoreWebView2.SetVirtualHostNameToFolderMapping(FaceHost,
                 Path.Combine(AppContext.BaseDirectory, "face"), CoreWebView2HostResourceAccessKind.Allow);
             WebView.CoreWebView2.WebMessageReceived += OnWebMessageReceived;
+            WebView.CoreWebView2.NavigationCompleted += (_, _) => _bridge.Emit("gameRunning", ("running", _host.IsGameRunning()));
             WebView.CoreWebView2.Navigate($"https://{FaceHost}/index.html");
         }
         catch (Exception ex)
