@@ -101,7 +101,12 @@ public sealed class StandInServer : IDisposable
                 var rel = Uri.UnescapeDataString(path[9..]);
                 var at = rel.LastIndexOf('@');
                 if (at > rel.LastIndexOf('/')) rel = rel[..at];
-                ServeFile(ctx, Path.Combine(_dataDir, "storage", rel), "application/octet-stream");
+                ServeFile(ctx, Path.Combine(_dataDir, "storage", rel), Path.GetExtension(rel) switch
+                {
+                    ".svg" => "image/svg+xml",
+                    ".html" => "text/html; charset=utf-8",
+                    _ => "application/octet-stream"
+                });
             }
             else if (path == "/wx/scan")
             {
