@@ -87,18 +87,18 @@ public sealed class CgiClient
                 return (status, resp, "访问被拦截（黑洞）");
             }
 
-            if (status >= 500)
+            if (status >= 500 || status == 0)
             {
-                // 5xx 服务器错误：可能是某个 CGI 网关异常，尝试下一个
+                // 5xx 服务器错误或网络不通（status 0）：可能是某个 CGI 网关异常，尝试下一个
                 _activeUrlIndex = (idx + 1) % _urls.Length;
                 continue;
             }
 
-            // Any non-5xx answer pins this gateway as the start for the next request.
+            // Any other answer pins this gateway as the start for the next request.
             _activeUrlIndex = idx;
             return (status, resp, reason);
         }
-        // Status -1 means every gateway returned 5xx in this pass.
+        // Status -1 means every gateway returned 5xx or could not be reached in this pass.
         return (-1, Array.Empty<byte>(), "所有服务器均不可用");
     }
 

@@ -71,6 +71,17 @@ public sealed class GatewayRuleTests
         Assert.Equal(-1, (await cgi.PostAsync(1409, [])).status);
     }
 
+    [Fact]
+    public async Task An_unreachable_gateway_is_passed_over_like_a_5xx()
+    {
+        var gateway = new ScriptedGateway(r => r.RequestUri!.Host == "a" ? throw new HttpRequestException("连接被拒绝") : (200, []));
+        var cgi = new CgiClient(new HttpClient(gateway), ["http://a", "http://b"], () => null, () => { });
+
+        Assert.Equal(200, (await cgi.PostAsync(1409, [])).status);
+        Assert.Equal(200, (await cgi.PostAsync(1409, [])).status);
+        Assert.Equal(["a", "b", "b"], gateway.Requests.Select(r => r.Host));
+    }
+
     private static Task<IReadOnlyList<Models.NewsItem>?> FetchNews(byte[] body) =>
         new AnnunciateNewsService(new CgiClient(new HttpClient(new ScriptedGateway(_ => (200, body))), ["http://gw"], () => null, () => { }))
             .FetchNewsAsync();
