@@ -323,12 +323,13 @@ public sealed class AuthService
     /// </summary>
     public async Task<AuthResult> RefreshAccessTokenAsync(CancellationToken ct = default)
     {
-        if (CurrentSession is null || string.IsNullOrWhiteSpace(CurrentSession.Token))
+        var session = CurrentSession;
+        if (session is null || string.IsNullOrWhiteSpace(session.Token))
         {
             return new AuthResult { Success = false, Message = "无会话" };
         }
 
-        var body = Proto.FieldString(1, CurrentSession.Token);
+        var body = Proto.FieldString(1, session.Token);
         var (status, resp, _) = await _cgi.PostAsync(1401, body, false, ct);
         var f = Proto.Parse(resp);
         var code = GetVarint(f, 1);
@@ -339,7 +340,7 @@ public sealed class AuthService
             {
                 // Only a successful reply with a non-blank token replaces the stored one. Any
                 // other reply leaves the old token in place and reports failure.
-                CurrentSession.Token = newToken.Trim();
+                session.Token = newToken.Trim();
                 return new AuthResult { Success = true, Message = "刷新成功" };
             }
         }
