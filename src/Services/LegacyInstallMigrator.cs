@@ -657,7 +657,7 @@ public sealed class LegacyInstallMigrator
     /// <summary>
     /// 目录搬迁（带百分比）：
     /// 先列出源目录全部文件算总大小；同卷则按文件 Move；
-    /// 跨盘则 Copy 保留原文件。单个文件失败跳过，不影响整体。
+    /// 跨盘则 Copy 保留原文件。单个文件失败跳过，不影响整体；全部失败则抛出，迁移失败、下次重试。
     /// </summary>
     private long TransferDirectoryWithProgress(
         string sourceDir, string destDir,
@@ -728,6 +728,7 @@ public sealed class LegacyInstallMigrator
         bool canMove = preferMove && SameVolume(sourceDir, destDir);
 
         long done = 0;
+        var failed = 0;
         var sw = Stopwatch.StartNew();
         long lastReportMs = 0;
 
@@ -827,6 +828,7 @@ public sealed class LegacyInstallMigrator
             }
             catch (Exception exception)
             {
+                failed++;
                 _log?.Warn($"migrate file failed, skipped: {f.Src} ({exception.Message})");
             }
         }
@@ -834,6 +836,10 @@ public sealed class LegacyInstallMigrator
         // A final forced report lands exactly at the window's end, or short of it if files were
         // skipped.
         ReportTransfer(true);
+        if (failed == files.Count)
+        {
+            throw new IOException("旧文件全部迁移失败：" + sourceDir);
+        }
 
         // 同卷 Move 后清理旧空目录
         if (canMove)
