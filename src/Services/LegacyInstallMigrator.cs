@@ -572,12 +572,12 @@ public sealed class LegacyInstallMigrator
             }
 
             // The fallback uses the file in Local with the greatest name made only of digits and
-            // dots, containing at least one dot. The comparison is ordinal, so "9.0" sorts above
-            // "10.0".
+            // dots, containing at least one dot. Names compare as versions, so "10.0" sorts above
+            // "9.0".
             var best = Directory.EnumerateFiles(_paths.GameLocalDir)
                 .Select(Path.GetFileName)
                 .Where(n => n is not null && n.Count(c => c == '.') >= 1 && n.All(c => char.IsDigit(c) || c == '.'))
-                .OrderByDescending(n => n, StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(n => n!, Comparer<string>.Create(UpdateOrchestrator.CompareVersions))
                 .FirstOrDefault();
             if (!string.IsNullOrEmpty(best))
             {
