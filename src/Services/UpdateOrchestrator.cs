@@ -138,6 +138,10 @@ public sealed class UpdateOrchestrator
                     if (_sync.CountOutdatedFiles(_paths.GameDir, manifest, isPatch: false) > 0)
                         needsGame = true;
                 }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
+                }
                 catch (Exception)
                 {
                     needsGame = true;
@@ -154,6 +158,10 @@ public sealed class UpdateOrchestrator
                         patchBase + "/Manifest.db", "0", ct);
                     if (_sync.CountOutdatedFiles(_paths.GameAssetsDir, manifest, isPatch: true) > 0)
                         needsPatch = true;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
                 }
                 catch (Exception)
                 {
