@@ -95,7 +95,7 @@ public sealed class AuthService
         // override them.
         var body = BuildLoginBody(request.Account, request.Password, request.Name, m =>
         {
-            m.Vertifycode = request.VerifyCode;
+            m.VerifyCode = request.VerifyCode;
             // 玩家侧注册码输入大小写不敏感，统一小写后再提交。
             m.RegisterCode = (request.RegisterCode ?? "").Trim().ToLowerInvariant();
             m.WxToken = request.WxToken;
@@ -230,7 +230,7 @@ public sealed class AuthService
         var body = Proto.Merge(
             Proto.FieldVarint(1, 3),               // RESET_PASSWORD_DATATYPE_PHONE = 3
             Proto.FieldString(2, phone),
-            Proto.FieldVarint(3, 0));              // IsBing=0（绑定时发 1）
+            Proto.FieldVarint(3, 0));              // IsBinding=0（绑定时发 1）
         var (status, resp, err) = await _cgi.PostAsync(1397, body, allowAuthRetry: true, ct: ct);
         var fields = Proto.Parse(resp);
         var code = GetVarint(fields, 1);
@@ -499,12 +499,12 @@ public sealed class AuthService
         };
         // Fields 9, 17 and 20 are added only when non-empty. Plain password login therefore
         // carries none of them, and fields 6 and 11 are never sent.
-        if (!string.IsNullOrEmpty(b.Vertifycode))
-            parts.Add(Proto.FieldString(9, b.Vertifycode!));
+        if (!string.IsNullOrEmpty(b.VerifyCode))
+            parts.Add(Proto.FieldString(9, b.VerifyCode));
         if (!string.IsNullOrEmpty(b.RegisterCode))
-            parts.Add(Proto.FieldString(17, b.RegisterCode!));
+            parts.Add(Proto.FieldString(17, b.RegisterCode));
         if (!string.IsNullOrEmpty(b.WxToken))
-            parts.Add(Proto.FieldString(20, b.WxToken!));
+            parts.Add(Proto.FieldString(20, b.WxToken));
         return Proto.Merge(parts.ToArray());
     }
 
@@ -590,7 +590,7 @@ public sealed class LoginBodyBuilder
     public string ConfirmPassword { get; set; } = "";
     public string Name { get; set; } = "";
     public int Channel { get; set; }
-    public string Vertifycode { get; set; } = "";
+    public string VerifyCode { get; set; } = "";
     /// <summary>注册码（CGI 1404 field 17）。</summary>
     public string RegisterCode { get; set; } = "";
     public string WxToken { get; set; } = "";
