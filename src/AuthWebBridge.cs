@@ -193,11 +193,11 @@ public sealed class AuthWebBridge
         if (string.IsNullOrWhiteSpace(name)) return;
         try
         {
-            var gameDir = _host.Paths.GameLocalDir;
-            Directory.CreateDirectory(gameDir);
-            File.WriteAllText(Path.Combine(gameDir, "LastSelectName"), name);
-            File.WriteAllText(Path.Combine(gameDir, "LastServerName"), name);
-            _host.Logger.Info("已记录所选区服: " + name + " -> " + gameDir);
+            var gameLocalDir = _host.Paths.GameLocalDir;
+            Directory.CreateDirectory(gameLocalDir);
+            File.WriteAllText(Path.Combine(gameLocalDir, "LastSelectName"), name);
+            File.WriteAllText(Path.Combine(gameLocalDir, "LastServerName"), name);
+            _host.Logger.Info("已记录所选区服: " + name + " -> " + gameLocalDir);
             Emit("toast", ("text", "已选择区服：" + name));
         }
         catch (Exception ex)

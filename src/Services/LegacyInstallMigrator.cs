@@ -305,11 +305,11 @@ public sealed class LegacyInstallMigrator
             }
 
             using var wow = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + appName);
-            if (wow?.GetValue("InstallLocation") is string install2 &&
-                !string.IsNullOrWhiteSpace(install2) &&
-                Directory.Exists(install2))
+            if (wow?.GetValue("InstallLocation") is string wowInstall &&
+                !string.IsNullOrWhiteSpace(wowInstall) &&
+                Directory.Exists(wowInstall))
             {
-                return install2.Trim().TrimEnd('\\', '/');
+                return wowInstall.Trim().TrimEnd('\\', '/');
             }
         }
         catch

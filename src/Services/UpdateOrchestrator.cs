@@ -511,11 +511,11 @@ public sealed class UpdateOrchestrator
         if (!string.IsNullOrEmpty(profileArg))
             args.Add("--launcher-profile=" + profileArg);
 
-        var lastRole = TryReadLauncherLocalFile("LastSelectName");
+        var lastRole = TryReadGameLocalFile("LastSelectName");
         if (!string.IsNullOrEmpty(lastRole))
             args.Add("--last-select-name=" + lastRole);
 
-        var lastServer = TryReadLauncherLocalFile("LastServerName");
+        var lastServer = TryReadGameLocalFile("LastServerName");
         if (!string.IsNullOrEmpty(lastServer))
             args.Add("--last-server-name=" + lastServer);
 
@@ -526,7 +526,7 @@ public sealed class UpdateOrchestrator
         return new ProcessEx { Handle = proc, Args = string.Join(' ', args) };
     }
 
-    private string? TryReadLauncherLocalFile(string fileName)
+    private string? TryReadGameLocalFile(string fileName)
     {
         try
         {
