@@ -431,8 +431,7 @@ public sealed class AuthWebBridge
     {
         try
         {
-            var pre = _host.Store.GetSavedAccounts();
-            if (pre.Count > 0) return;
+            if (_host.Store.GetSavedAccounts().Count > 0) return;
             var launcherSecret = _host.Settings.Secret ?? "";
             _ = Task.Run(() =>
             {

@@ -141,7 +141,7 @@ public static class Cpb_SubmitFeedbackResp
         foreach (var (fieldNo, wireType, val) in Proto.Parse(body))
         {
             if (fieldNo == 1 && wireType == 0)
-                return (int)(long)(ulong)val;
+                return (int)(ulong)val;
         }
         return null;
     }

@@ -140,14 +140,13 @@ public sealed class AnnunciateNewsService
             }
         }
 
-        var displayDate = FormatUpdateDate(updateTime);
         return new NewsItem
         {
             Id = $"{id}_{updateTime}",
             Kind = "notice",
             Title = title,
             Body = body,
-            Date = displayDate
+            Date = FormatUpdateDate(updateTime)
         };
     }
 

@@ -47,8 +47,7 @@ public sealed class CgiClient
     public async Task<(int status, byte[] raw, string? reason)> PostAsync(int cid, byte[] body, bool allowAuthRetry = true, CancellationToken ct = default)
     {
         var token = _getAccessToken();
-        var firstResult = await PostInternalAsync(cid, body, token, allowAuthRetry, false, ct);
-        return firstResult;
+        return await PostInternalAsync(cid, body, token, allowAuthRetry, false, ct);
     }
 
     private async Task<(int status, byte[] raw, string? reason)> PostInternalAsync(int cid, byte[] body, string? accessToken, bool allowAuthRetry, bool authRetried, CancellationToken ct)

@@ -103,8 +103,7 @@ public sealed class LegacyInstallMigrator
         long bytes = 0;
         try
         {
-            bool wholeMoved = TryMoveGamePackage(source, progress, out var wholeBytes);
-            if (wholeMoved)
+            if (TryMoveGamePackage(source, progress, out var wholeBytes))
             {
                 bytes = wholeBytes;
             }

@@ -262,7 +262,7 @@ public sealed class ManifestSyncService
                         progress.Report(new UpdateProgress
                         {
                             Stage = "check",
-                            Percent = Math.Min(99.9, (double)n * 100.0 / total),
+                            Percent = Math.Min(99.9, n * 100.0 / total),
                             Text = $"{(isPatch ? "校验补丁资源" : "校验游戏文件")} {n}/{total}"
                         });
                     }

@@ -233,7 +233,7 @@ public sealed class TelemetryService
 
             if (http is < 200 or >= 300)
             {
-                _log?.Warn($"[Telemetry] SubmitFeedback(cid={1407}) 失败 status={http} err={err}");
+                _log?.Warn($"[Telemetry] SubmitFeedback(cid=1407) 失败 status={http} err={err}");
                 return null;
             }
             return Cpb_SubmitFeedbackResp.ParseResult(body);
@@ -244,7 +244,7 @@ public sealed class TelemetryService
         }
         catch (Exception ex)
         {
-            _log?.Warn($"[Telemetry] SubmitFeedback(cid={1407}) 异常: {ex.Message}");
+            _log?.Warn($"[Telemetry] SubmitFeedback(cid=1407) 异常: {ex.Message}");
             return null;
         }
     }

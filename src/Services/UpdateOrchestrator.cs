@@ -200,7 +200,6 @@ public sealed class UpdateOrchestrator
         var remote = check.Remote;
         var gameVersion = check.GameVersion;
         var patchMarker = check.PatchVersion;
-        var storage = _settings.StoragePublic.TrimEnd('/');
 
         if (check.NeedsGameUpdate)
         {
@@ -369,14 +368,12 @@ public sealed class UpdateOrchestrator
         if (string.IsNullOrWhiteSpace(url))
             throw new InvalidOperationException("远程配置缺少启动器安装包下载地址 (Launcher/Url)");
 
-        var dest = await DownloadLauncherSetupAsync(
+        return await DownloadLauncherSetupAsync(
             url,
             null,
             progress,
             check.LauncherLatestVersion,
             ct);
-
-        return dest;
     }
 
     private string ResolveInstallerFileName(HttpResponseMessage response, string installerUrl, string fallback)
