@@ -572,7 +572,7 @@ public sealed class AuthWebBridge
         }
         try
         {
-            var lockPath = Path.Combine(_host.Paths.Root, "Local", "startgame.lock");
+            var lockPath = Path.Combine(_host.Paths.LauncherLocalDir, "startgame.lock");
             Directory.CreateDirectory(Path.GetDirectoryName(lockPath)!);
             FileStream? startLock;
             try
