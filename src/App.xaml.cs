@@ -80,7 +80,7 @@ public partial class App : Application
         {
             Host?.Logger.Error("启动失败", ex);
             _ = Task.Run(() => Host?.Telemetry?.ReportExceptionAsync("启动失败", ex.ToString()));
-            System.Windows.MessageBox.Show("初始化失败：\n" + ex.ToString(), "龙岛异兽：起源 登录器", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            MessageBox.Show("初始化失败：\n" + ex.ToString(), "龙岛异兽：起源 登录器", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown();
         }
     }

@@ -29,7 +29,7 @@ public sealed class AppHost : IDisposable
     public CgiUrlResolver CgiUrls { get; }
 
     /// <summary>上一次拉取的登录器配置；为空表示尚未拉取成功。</summary>
-    public RaptorLauncher.Models.RemoteLauncherConfig? LastRemoteConfig { get; set; }
+    public RemoteLauncherConfig? LastRemoteConfig { get; set; }
 
     /// <summary>
     /// The app name comes from RAPTOR_APP_NAME when set, and it decides both the data root and the
@@ -56,7 +56,7 @@ public sealed class AppHost : IDisposable
 
         Logger = new FileLogger(Paths.Root);
         // 关闭日志落盘
-        RaptorLauncher.Services.FileLogger.Enabled = false;
+        FileLogger.Enabled = false;
         Http = new HttpClient(new LoggingHttpHandler(new HttpClientHandler(), Logger))
         {
             // The 30-minute timeout is shared by every request on this client, including large

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using RaptorLauncher.Core;
 using RaptorLauncher.Models;
 using static RaptorLauncher.Core.Proto;
@@ -76,7 +77,7 @@ public sealed class AnnunciateNewsService
                 if (TryParseNewsJson(asText, out var items))
                     result = items;
             }
-            catch (System.Text.Json.JsonException)
+            catch (JsonException)
             {
                 // 不是预期 JSON 时保留 protobuf 路径的结果
             }
@@ -159,7 +160,7 @@ public sealed class AnnunciateNewsService
         {
             // The offset is fixed at +8 and never takes the local time zone into account. For
             // example, 86400 becomes 1970-01-02 08:00 and prints as "01/02".
-            var dt = System.DateTimeOffset
+            var dt = DateTimeOffset
                 .FromUnixTimeSeconds(updateTimeUnixSeconds)
                 .ToOffset(ChinaOffset);
             return dt.ToString("MM/dd", System.Globalization.CultureInfo.InvariantCulture);
@@ -197,14 +198,14 @@ public sealed class AnnunciateNewsService
             t = t[1..].Trim();
         if (t.Length == 0) return false;
 
-        System.Text.Json.JsonElement root;
+        JsonElement root;
         try
         {
-            using var doc = System.Text.Json.JsonDocument.Parse(t);
+            using var doc = JsonDocument.Parse(t);
             // Clone so that root stays valid after the using block disposes the JsonDocument.
             root = doc.RootElement.Clone();
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             return false;
         }
@@ -213,7 +214,7 @@ public sealed class AnnunciateNewsService
         // other than an array is rejected.
         if (t[0] == '[')
         {
-            if (root.ValueKind != System.Text.Json.JsonValueKind.Array) return false;
+            if (root.ValueKind != JsonValueKind.Array) return false;
             foreach (var el in root.EnumerateArray())
             {
                 var m = MapOne(el);
@@ -251,25 +252,25 @@ public sealed class AnnunciateNewsService
         return false;
     }
 
-    private static bool TryGetArray(System.Text.Json.JsonElement root, string name, out System.Text.Json.JsonElement arr)
+    private static bool TryGetArray(JsonElement root, string name, out JsonElement arr)
     {
         arr = default;
-        if (root.ValueKind != System.Text.Json.JsonValueKind.Object) return false;
+        if (root.ValueKind != JsonValueKind.Object) return false;
         foreach (var p in root.EnumerateObject())
         {
             // The first property matching case-insensitively decides the result. Later duplicates
             // are never read.
             if (!string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) continue;
-            if (p.Value.ValueKind != System.Text.Json.JsonValueKind.Array) return false;
+            if (p.Value.ValueKind != JsonValueKind.Array) return false;
             arr = p.Value;
             return true;
         }
         return false;
     }
 
-    private static NewsItem? MapOne(System.Text.Json.JsonElement el)
+    private static NewsItem? MapOne(JsonElement el)
     {
-        if (el.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
+        if (el.ValueKind != JsonValueKind.Object) return null;
         var title = GetOptionalString(el, "title");
         var body = ReadBody(el);
         // Whitespace-only title and body count as missing.
@@ -285,33 +286,33 @@ public sealed class AnnunciateNewsService
         };
     }
 
-    private static string? GetOptionalString(System.Text.Json.JsonElement el, string name)
+    private static string? GetOptionalString(JsonElement el, string name)
     {
         foreach (var p in el.EnumerateObject())
         {
             if (!string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)) continue;
             // A non-string value, null included, reads as absent. Callers then substitute their
             // defaults.
-            return p.Value.ValueKind == System.Text.Json.JsonValueKind.String ? p.Value.GetString() : null;
+            return p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : null;
         }
         return null;
     }
 
-    private static string? ReadBody(System.Text.Json.JsonElement el)
+    private static string? ReadBody(JsonElement el)
     {
         foreach (var p in el.EnumerateObject())
         {
             if (!string.Equals(p.Name, "body", StringComparison.OrdinalIgnoreCase)) continue;
             var v = p.Value;
-            if (v.ValueKind == System.Text.Json.JsonValueKind.String) return v.GetString();
+            if (v.ValueKind == JsonValueKind.String) return v.GetString();
             // An array body is joined with "\n", keeping only its string elements. An array with
             // no strings gives null.
-            if (v.ValueKind == System.Text.Json.JsonValueKind.Array)
+            if (v.ValueKind == JsonValueKind.Array)
             {
                 var parts = new List<string>();
                 foreach (var x in v.EnumerateArray())
                 {
-                    if (x.ValueKind == System.Text.Json.JsonValueKind.String)
+                    if (x.ValueKind == JsonValueKind.String)
                     {
                         var s = x.GetString();
                         if (s != null) parts.Add(s);
